@@ -246,6 +246,10 @@ namespace QQLanderApplication
 
         public static void Log(string logstring)
         {
+            if (isDebugLog)
+            {
+                Console.WriteLine(logstring);
+            }
         }
 
     }
@@ -266,5 +270,19 @@ namespace QQLanderApplication
         public string m_mac;
         public string m_system_type;
         public string m_zip_md5;
+    }
+
+    class DownloadFileInfo
+    {
+        public DownloadFileInfo(string file_name, string md5, long size)
+        {
+            m_file_name = file_name;
+            m_md5 = md5;
+            m_size = size;
+        }
+
+        public string m_file_name;
+        public string m_md5;
+        public long m_size;
     }
 }
