@@ -32,13 +32,15 @@ namespace QQLanderApplication
         private const string down_path = "winFlash.zip";
         private const long down_size = 55136256;
 
-        public static List<DownloadFileInfo> GetDownLoadList(string path, string m_save_path, ref long all_size)
+        public static List<DownloadFileInfo> GetDownLoadList(string path, string m_save_path, ref long all_size, int retry_count = 3)
         {
             Log("GetDownLoadList Start");
             List<DownloadFileInfo> downloadInfo = new List<DownloadFileInfo>();
+            long start_size = all_size;
+            StreamReader reader = null;
             try
             {
-                StreamReader reader = new StreamReader(path);
+                reader = new StreamReader(path);
                 string line;
                 while ((line = reader.ReadLine()) != null)
                 {
@@ -64,8 +66,14 @@ namespace QQLanderApplication
             }
             catch (Exception ex)
             {
+                if (reader != null)
+                    reader.Close();
+                // After the last retry the failure goes to the caller.
+                if (retry_count <= 0)
+                    throw;
                 Log("GetDownLoadList Retry :" + ex.Message);
-                return GetDownLoadList(path, m_save_path, ref all_size);
+                all_size = start_size;
+                return GetDownLoadList(path, m_save_path, ref all_size, retry_count - 1);
             }
             Log("GetDownLoadList Succeed");
             return downloadInfo;
@@ -89,9 +97,10 @@ namespace QQLanderApplication
         public static string GetMD5FromFile(string filename)
         {
             string ret_md5 = "";
+            FileStream file = null;
             try
             {
-                FileStream file = new FileStream(filename, FileMode.Open);
+                file = new FileStream(filename, FileMode.Open, FileAccess.Read);
                 MD5 md5 = new MD5CryptoServiceProvider();
                 byte[] retVal = md5.ComputeHash(file);
                 file.Close();
@@ -108,6 +117,8 @@ namespace QQLanderApplication
             }
             catch (Exception ex)
             {
+                if (file != null)
+                    file.Close();
                 Console.WriteLine("Exception caught: {0}", ex);
             }
             // Returns an empty string when the file is missing, locked or unreadable.
@@ -116,7 +127,7 @@ namespace QQLanderApplication
 
         public static string GetTimeStamp()
         {
-            string ts = Convert.ToInt64((DateTime.Now - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalSeconds).ToString();
+            string ts = Convert.ToInt64((DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalSeconds).ToString();
             return ts;
         }
 
@@ -164,9 +175,12 @@ namespace QQLanderApplication
                     p.StartInfo.CreateNoWindow = true;
                     // The program starts in its own folder so that its relative paths resolve
                     // there. The method returns once the process has started and does not wait for
-                    // it to exit.
+                    // it to exit. Its output is read and dropped, so that it never blocks on a full
+                    // pipe.
                     p.StartInfo.WorkingDirectory = path;
                     p.Start();
+                    p.BeginOutputReadLine();
+                    p.BeginErrorReadLine();
                 }
                 catch (Exception e)
                 {

@@ -47,6 +47,7 @@ public class DownLoadManagerTests : IDisposable
         Assert.Equal(abc_md5, files[0].m_md5);
         Assert.Equal(1000, files[1].m_size);
         Assert.Equal(1025, all_size);
+        Assert.Throws<FormatException>(() => DownLoadManager.GetDownLoadList(Write("bad.txt", "a=b=c\n"), m_dir + "/", ref all_size));
     }
 
     [Fact]
@@ -79,7 +80,12 @@ public class DownLoadManagerTests : IDisposable
     [Fact]
     public void MD5OfAFileIsLowercaseHexAndEmptyWhenMissing()
     {
-        Assert.Equal(abc_md5, DownLoadManager.GetMD5FromFile(Write("abc.txt", "abc")));
+        string path = Write("abc.txt", "abc");
+        Assert.Equal(abc_md5, DownLoadManager.GetMD5FromFile(path));
+        using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+        {
+            Assert.Equal(abc_md5, DownLoadManager.GetMD5FromFile(path));
+        }
         Assert.Equal("", DownLoadManager.GetMD5FromFile(Path.Combine(m_dir, "none.txt")));
     }
 
@@ -102,7 +108,7 @@ public class DownLoadManagerTests : IDisposable
     {
         string app_dir = Directory.CreateDirectory(Path.Combine(m_dir, "app")).FullName;
         string started = Path.Combine(app_dir, "started.txt");
-        Process.Start("chmod", "+x " + Write("app/run.sh", "#!/bin/sh\necho ok > started.txt\n")).WaitForExit();
+        Process.Start("chmod", "+x " + Write("app/run.sh", "#!/bin/sh\nhead -c 200000 /dev/zero && echo ok > started.txt\n")).WaitForExit();
         Assert.True(DownLoadManager.TryOpenExe(app_dir, "run.sh"));
         for (int i = 0; i < 50 && !File.Exists(started); i++)
         {
@@ -133,7 +139,13 @@ public class DownLoadManagerTests : IDisposable
     {
         DateTime epoch = new DateTime(1970, 1, 1);
         Assert.Equal(((long)(DateTime.UtcNow.Date - epoch).TotalSeconds + 1).ToString(), DownLoadManager.GetMidnightTimestampUtc());
-        double now = (DateTime.Now - epoch).TotalSeconds;
-        Assert.InRange(long.Parse(DownLoadManager.GetTimeStamp()), now - 2, now + 2);
+        string time_zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Asia/Shanghai");
+        TimeZoneInfo.ClearCachedData();
+        string stamp = DownLoadManager.GetTimeStamp();
+        Environment.SetEnvironmentVariable("TZ", time_zone);
+        TimeZoneInfo.ClearCachedData();
+        double now = (DateTime.UtcNow - epoch).TotalSeconds;
+        Assert.InRange(long.Parse(stamp), now - 2, now + 2);
     }
 }
