@@ -32,7 +32,7 @@ namespace QQLanderApplication
         private const string down_path = "winFlash.zip";
         private const long down_size = 55136256;
 
-        public static List<DownloadFileInfo> GetDownLoadList(string path, string m_save_path, ref long all_size, int retry_count = 3)
+        public static List<DownloadFileInfo> GetDownLoadList(string path, string save_path, ref long all_size, int retry_count = 3)
         {
             Log("GetDownLoadList Start");
             List<DownloadFileInfo> downloadInfo = new List<DownloadFileInfo>();
@@ -46,20 +46,20 @@ namespace QQLanderApplication
                 {
                     // Each line must be "name=md5=size". A line with fewer than three fields, or a
                     // size that is not a whole number, throws and goes to the catch below.
-                    string[] file_messaeg = line.Split('=');
+                    string[] file_message = line.Split('=');
                     // The stored hash counts as current when it matches, or when reading the local
                     // file fails and returns an empty string; only those cases skip the download.
-                    if (GetIsNeesDownLoadFile(m_save_path + file_messaeg[0], file_messaeg[1]))
+                    if (GetIsNeedDownLoadFile(save_path + file_message[0], file_message[1]))
                     {
-                        downloadInfo.Add(new DownloadFileInfo(file_messaeg[0], file_messaeg[1], long.Parse(file_messaeg[2])));
+                        downloadInfo.Add(new DownloadFileInfo(file_message[0], file_message[1], long.Parse(file_message[2])));
                         // The total is added to, never reset, so the caller sets its starting
                         // value.
-                        all_size += long.Parse(file_messaeg[2]);
-                        Log("GetDownLoadList diff Md5: " + file_messaeg[0]);
+                        all_size += long.Parse(file_message[2]);
+                        Log("GetDownLoadList diff Md5: " + file_message[0]);
                     }
                     else
                     {
-                        Log("GetDownLoadList same Md5:" + file_messaeg[0]);
+                        Log("GetDownLoadList same Md5:" + file_message[0]);
                     }
                 }
                 reader.Close();
@@ -73,7 +73,7 @@ namespace QQLanderApplication
                     throw;
                 Log("GetDownLoadList Retry :" + ex.Message);
                 all_size = start_size;
-                return GetDownLoadList(path, m_save_path, ref all_size, retry_count - 1);
+                return GetDownLoadList(path, save_path, ref all_size, retry_count - 1);
             }
             Log("GetDownLoadList Succeed");
             return downloadInfo;
@@ -144,7 +144,7 @@ namespace QQLanderApplication
             return Convert.ToInt64(timeSinceUnixStart.TotalSeconds + 1).ToString();
         }
 
-        private static bool GetIsNeesDownLoadFile(string filePath, string md5)
+        private static bool GetIsNeedDownLoadFile(string filePath, string md5)
         {
             if (File.Exists(filePath))
             {
@@ -242,14 +242,14 @@ namespace QQLanderApplication
         /// </summary>
         public static SystemInfo GetIniInfo(string path)
         {
-            SystemInfo messaage = null;
+            SystemInfo info = null;
             INIHelper ini = new INIHelper(path);
             if (ini.ExistINIFile())
             {
-                messaage = new SystemInfo();
-                messaage.m_zip_md5 = ini.Read("info", "zip_md5");
+                info = new SystemInfo();
+                info.m_zip_md5 = ini.Read("info", "zip_md5");
             }
-            return messaage;
+            return info;
         }
 
         public static void SetIniInfo(string path, SystemInfo info)
