@@ -113,7 +113,6 @@ namespace QQLanderApplication
                 // Gives 32 lowercase hex characters, matching the lowercase hashes in the list
                 // file.
                 ret_md5 = sb.ToString().ToLower();
-                retVal = null;
             }
             catch (Exception ex)
             {
@@ -127,8 +126,7 @@ namespace QQLanderApplication
 
         public static string GetTimeStamp()
         {
-            string ts = Convert.ToInt64((DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalSeconds).ToString();
-            return ts;
+            return Convert.ToInt64((DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalSeconds).ToString();
         }
 
         public static string GetMidnightTimestampUtc()
@@ -201,8 +199,7 @@ namespace QQLanderApplication
             StringBuilder temPath = new StringBuilder();
             for (int i = 0; i < dirs.Length - 1; i++)
             {
-                string tem = dirs[i];
-                temPath.Append(tem);
+                temPath.Append(dirs[i]);
                 if (!Directory.Exists(temPath.ToString()))
                     Directory.CreateDirectory(temPath.ToString());
                 temPath.Append('/');
