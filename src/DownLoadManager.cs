@@ -266,7 +266,7 @@ namespace QQLanderApplication
     }
 
     /// <summary>
-    /// Only m_zip_md5 is read or written by the settings code shown here.
+    /// Only m_zip_md5 is read or written by the settings code.
     /// </summary>
     class SystemInfo
     {
