@@ -68,11 +68,11 @@ namespace QQLanderApplication
             {
                 if (reader != null)
                     reader.Close();
+                all_size = start_size;
                 // After the last retry the failure goes to the caller.
                 if (retry_count <= 0)
                     throw;
                 Log("GetDownLoadList Retry :" + ex.Message);
-                all_size = start_size;
                 return GetDownLoadList(path, save_path, ref all_size, retry_count - 1);
             }
             Log("GetDownLoadList Succeed");

@@ -47,7 +47,8 @@ public class DownLoadManagerTests : IDisposable
         Assert.Equal(abc_md5, files[0].m_md5);
         Assert.Equal(1000, files[1].m_size);
         Assert.Equal(1025, all_size);
-        Assert.Throws<FormatException>(() => DownLoadManager.GetDownLoadList(Write("bad.txt", "a=b=c\n"), m_dir + "/", ref all_size));
+        Assert.Throws<FormatException>(() => DownLoadManager.GetDownLoadList(Write("bad.txt", "new.txt=00=7\na=b=c\n"), m_dir + "/", ref all_size));
+        Assert.Equal(1025, all_size);
     }
 
     [Fact]
